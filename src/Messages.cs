@@ -2,6 +2,168 @@ using System.Text.Json.Serialization;
 
 namespace BraviNia.Shared;
 
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "type")]
+[JsonDerivedType(typeof(OutsiderConnectMsg), "outsider-connect")]
+[JsonDerivedType(typeof(OutsiderVisitMsg), "outsider-visit")]
+[JsonDerivedType(typeof(OutsiderInviteRequestMsg), "outsider-invite-request")]
+[JsonDerivedType(typeof(OutsiderInviteMsg), "outsider-invite")]
+[JsonDerivedType(typeof(OutsiderInviteCancelMsg), "outsider-invite-cancel")]
+[JsonDerivedType(typeof(OutsiderJoinAskMsg), "outsider-join-ask")]
+[JsonDerivedType(typeof(OutsiderJoinAnswerMsg), "outsider-join-answer")]
+[JsonDerivedType(typeof(OutsiderRemoveMsg), "outsider-remove")]
+[JsonDerivedType(typeof(OutsiderJoinedMsg), "outsider-joined")]
+[JsonDerivedType(typeof(GuestConnectMsg), "guest-connect")]
+[JsonDerivedType(typeof(GuestTicketMsg), "guest-ticket")]
+[JsonDerivedType(typeof(MentionCountMsg), "mention-count")]
+[JsonDerivedType(typeof(BillingQueueMsg), "billing-queue")]
+[JsonDerivedType(typeof(StaffChatSendMsg), "staff-chat-send")]
+[JsonDerivedType(typeof(StaffChatMsg), "staff-chat")]
+[JsonDerivedType(typeof(StaffChatHistoryRequestMsg), "staff-chat-history-request")]
+[JsonDerivedType(typeof(StaffChatHistoryMsg), "staff-chat-history")]
+[JsonDerivedType(typeof(StaffChatReadMsg), "staff-chat-read")]
+[JsonDerivedType(typeof(StaffChatOverviewRequestMsg), "staff-chat-overview-request")]
+[JsonDerivedType(typeof(StaffChatOverviewMsg), "staff-chat-overview")]
+[JsonDerivedType(typeof(PortalLinkMsg), "portal-link")]
+[JsonDerivedType(typeof(TicketListRequestMsg), "ticket-list-request")]
+[JsonDerivedType(typeof(TicketListMsg), "ticket-list")]
+[JsonDerivedType(typeof(TicketOpenMsg), "ticket-open")]
+[JsonDerivedType(typeof(TicketDetailMsg), "ticket-detail")]
+[JsonDerivedType(typeof(TicketCreateMsg), "ticket-create")]
+[JsonDerivedType(typeof(RecurringKindsRequestMsg), "recurring-kinds-request")]
+[JsonDerivedType(typeof(RecurringSetMsg), "recurring-set")]
+[JsonDerivedType(typeof(RecurringCancelMsg), "recurring-cancel")]
+[JsonDerivedType(typeof(ClientSearchMsg), "client-search")]
+[JsonDerivedType(typeof(ClientListMsg), "client-list")]
+[JsonDerivedType(typeof(DeviceLinkMsg), "device-link")]
+[JsonDerivedType(typeof(DeviceHealthCheckMsg), "device-health-check")]
+[JsonDerivedType(typeof(HealthCheckWantedMsg), "health-check-wanted")]
+[JsonDerivedType(typeof(HealthCheckStatusMsg), "health-check-status")]
+[JsonDerivedType(typeof(TicketUpdateMsg), "ticket-update")]
+[JsonDerivedType(typeof(TicketNoteAddMsg), "ticket-note-add")]
+[JsonDerivedType(typeof(TicketEmailNoteMsg), "ticket-email-note")]
+[JsonDerivedType(typeof(ReminderMsg), "reminder")]
+[JsonDerivedType(typeof(ReminderActMsg), "reminder-act")]
+[JsonDerivedType(typeof(ReminderAddMsg), "reminder-add")]
+[JsonDerivedType(typeof(TicketNoteEditMsg), "ticket-note-edit")]
+[JsonDerivedType(typeof(TicketSetClientMsg), "ticket-set-client")]
+[JsonDerivedType(typeof(TicketSetParentMsg), "ticket-set-parent")]
+[JsonDerivedType(typeof(TicketEditMsg), "ticket-edit")]
+[JsonDerivedType(typeof(TicketChangedMsg), "ticket-changed")]
+[JsonDerivedType(typeof(TicketActMsg), "ticket-act")]
+[JsonDerivedType(typeof(TicketWorkDoneMsg), "ticket-work-done")]
+[JsonDerivedType(typeof(ItemSuggestMsg), "item-suggest")]
+[JsonDerivedType(typeof(ItemListMsg), "item-list")]
+[JsonDerivedType(typeof(QuoteLineAddMsg), "quote-line-add")]
+[JsonDerivedType(typeof(QuoteLineRemoveMsg), "quote-line-remove")]
+[JsonDerivedType(typeof(QuoteLinePhotosMsg), "quote-line-photos")]
+[JsonDerivedType(typeof(HelloMsg), "hello")]
+[JsonDerivedType(typeof(CancelCallMsg), "cancel-call")]
+[JsonDerivedType(typeof(AcceptCallMsg), "accept-call")]
+[JsonDerivedType(typeof(JoinSessionMsg), "join-session")]
+[JsonDerivedType(typeof(EndSessionMsg), "end-session")]
+[JsonDerivedType(typeof(PingMsg), "ping")]
+[JsonDerivedType(typeof(ErrorMsg), "error")]
+[JsonDerivedType(typeof(SetUnattendedMsg), "set-unattended")]
+[JsonDerivedType(typeof(SetUnattendedPasswordMsg), "set-unattended-password")]
+[JsonDerivedType(typeof(SavedPasswordsMsg), "saved-passwords")]
+[JsonDerivedType(typeof(ForgetSavedPasswordMsg), "forget-saved-password")]
+[JsonDerivedType(typeof(StartSessionMsg), "start-session")]
+[JsonDerivedType(typeof(SessionEndedMsg), "session-ended")]
+[JsonDerivedType(typeof(CallUpdateMsg), "call-update")]
+[JsonDerivedType(typeof(ChatMsg), "chat")]
+[JsonDerivedType(typeof(AudioStatusMsg), "audio-status")]
+[JsonDerivedType(typeof(FileActivityMsg), "file-activity")]
+[JsonDerivedType(typeof(VoiceStateMsg), "voice-state")]
+[JsonDerivedType(typeof(RecordingStateMsg), "recording-state")]
+[JsonDerivedType(typeof(SessionStateMsg), "session-state")]
+[JsonDerivedType(typeof(UnattendedStateMsg), "unattended-state")]
+[JsonDerivedType(typeof(OutsiderStateMsg), "outsider-state")]
+[JsonDerivedType(typeof(OutsiderCodeMsg), "outsider-code")]
+[JsonDerivedType(typeof(SysActionMsg), "sys-action")]
+[JsonDerivedType(typeof(SysActionResultMsg), "sys-action-result")]
+[JsonDerivedType(typeof(RequestCallMsg), "request-call")]
+[JsonDerivedType(typeof(ClientClosingMsg), "client-closing")]
+[JsonDerivedType(typeof(ClientUninstallingMsg), "client-uninstalling")]
+[JsonDerivedType(typeof(UpdateReportMsg), "update-report")]
+[JsonDerivedType(typeof(ParticipantsMsg), "participants")]
+[JsonDerivedType(typeof(DeclineSessionMsg), "decline-session")]
+[JsonDerivedType(typeof(ConsentGrantedMsg), "consent-granted")]
+[JsonDerivedType(typeof(MonitorsMsg), "monitors")]
+[JsonDerivedType(typeof(SysInfoMsg), "sys-info")]
+[JsonDerivedType(typeof(PrivacyStateMsg), "privacy-state")]
+[JsonDerivedType(typeof(VoiceTalkMsg), "voice-talk")]
+[JsonDerivedType(typeof(VoiceMicAnswerMsg), "voice-mic-answer")]
+[JsonDerivedType(typeof(E2eKeyMsg), "e2e-key")]
+[JsonDerivedType(typeof(BridgeAskMsg), "bridge-ask")]
+[JsonDerivedType(typeof(BridgeKeyMsg), "bridge-key")]
+[JsonDerivedType(typeof(BridgeEndMsg), "bridge-end")]
+[JsonDerivedType(typeof(SubscribeMsg), "subscribe")]
+[JsonDerivedType(typeof(QualityMsg), "quality")]
+[JsonDerivedType(typeof(MouseMsg), "mouse")]
+[JsonDerivedType(typeof(KeyMsg), "key")]
+[JsonDerivedType(typeof(ClipboardMsg), "clipboard")]
+[JsonDerivedType(typeof(ClipboardRequestMsg), "clipboard-request")]
+[JsonDerivedType(typeof(FileListRequestMsg), "file-list-request")]
+[JsonDerivedType(typeof(FileListMsg), "file-list")]
+[JsonDerivedType(typeof(FileOfferMsg), "file-offer")]
+[JsonDerivedType(typeof(FileAcceptMsg), "file-accept")]
+[JsonDerivedType(typeof(FileDoneMsg), "file-done")]
+[JsonDerivedType(typeof(FilePullMsg), "file-pull")]
+[JsonDerivedType(typeof(FileSetOfferMsg), "file-set-offer")]
+[JsonDerivedType(typeof(FileSetAcceptMsg), "file-set-accept")]
+[JsonDerivedType(typeof(FileSetProgressMsg), "file-set-progress")]
+[JsonDerivedType(typeof(FileSetDoneMsg), "file-set-done")]
+[JsonDerivedType(typeof(FileSetPullMsg), "file-set-pull")]
+[JsonDerivedType(typeof(SelectionRequestMsg), "selection-request")]
+[JsonDerivedType(typeof(PortalLinkRequestMsg), "portal-link-request")]
+[JsonDerivedType(typeof(PhoneChallengeRequestMsg), "phone-challenge-request")]
+[JsonDerivedType(typeof(PhoneChallengeMsg), "phone-challenge")]
+[JsonDerivedType(typeof(PhoneAcceptCallMsg), "phone-accept-call")]
+[JsonDerivedType(typeof(PhoneViewerRequestMsg), "phone-viewer-request")]
+[JsonDerivedType(typeof(PhoneViewerMsg), "phone-viewer")]
+[JsonDerivedType(typeof(TypeTextMsg), "type-text")]
+[JsonDerivedType(typeof(SignedOutMsg), "signed-out")]
+[JsonDerivedType(typeof(ClientAssetsRequestMsg), "client-assets-request")]
+[JsonDerivedType(typeof(ClientAssetsMsg), "client-assets")]
+[JsonDerivedType(typeof(AssetHistoryRequestMsg), "asset-history-request")]
+[JsonDerivedType(typeof(AssetHistoryMsg), "asset-history")]
+[JsonDerivedType(typeof(KnowledgeCountRequestMsg), "knowledge-count-request")]
+[JsonDerivedType(typeof(KnowledgeCountMsg), "knowledge-count")]
+[JsonDerivedType(typeof(RemotePrintMsg), "remote-print")]
+[JsonDerivedType(typeof(RemotePrintStateMsg), "remote-print-state")]
+[JsonDerivedType(typeof(RemotePrintJobMsg), "remote-print-job")]
+[JsonDerivedType(typeof(PrintFileMsg), "print-file")]
+[JsonDerivedType(typeof(PrintFileResultMsg), "print-file-result")]
+[JsonDerivedType(typeof(UpdateOfferMsg), "update-offer")]
+[JsonDerivedType(typeof(BrandingMsg), "branding")]
+[JsonDerivedType(typeof(E2eReadyMsg), "e2e-ready")]
+[JsonDerivedType(typeof(E2eHelloMsg), "e2e-hello")]
+[JsonDerivedType(typeof(E2eModeMsg), "e2e-mode")]
+[JsonDerivedType(typeof(WakeRequestMsg), "wake-request")]
+[JsonDerivedType(typeof(WakeSendMsg), "wake-send")]
+[JsonDerivedType(typeof(WakeSentMsg), "wake-sent")]
+[JsonDerivedType(typeof(WakeResultMsg), "wake-result")]
+[JsonDerivedType(typeof(WatchMachineMsg), "watch-machine")]
+[JsonDerivedType(typeof(WatchRunMsg), "watch-run")]
+[JsonDerivedType(typeof(WatchSampleMsg), "watch-sample")]
+[JsonDerivedType(typeof(WatchEndedMsg), "watch-ended")]
+[JsonDerivedType(typeof(WebChatUpdateMsg), "web-chat-update")]
+[JsonDerivedType(typeof(WebChatLineMsg), "web-chat-line")]
+[JsonDerivedType(typeof(WebChatHistoryRequestMsg), "web-chat-history-request")]
+[JsonDerivedType(typeof(WebChatHistoryMsg), "web-chat-history")]
+[JsonDerivedType(typeof(WebChatSayMsg), "web-chat-say")]
+[JsonDerivedType(typeof(WebChatEndMsg), "web-chat-end")]
+[JsonDerivedType(typeof(WebChatHandOverMsg), "web-chat-hand-over")]
+[JsonDerivedType(typeof(WebChatPeopleRequestMsg), "web-chat-people-request")]
+[JsonDerivedType(typeof(WebChatPeopleMsg), "web-chat-people")]
+[JsonDerivedType(typeof(KeyFrameRequestMsg), "key-frame-request")]
+[JsonDerivedType(typeof(PictureAckMsg), "picture-ack")]
+[JsonDerivedType(typeof(ScriptAuditMsg), "script-audit")]
+/// <summary>The base of every message: on the wire each one is a JSON object whose "type" names it.</summary>
+public abstract class Msg
+{
+}
+
 // ---- staff messenger ----
 // Staff-to-staff chat: plain text, one recipient, unread tracking.
 
@@ -895,4 +1057,258 @@ public sealed class ForgetSavedPasswordMsg : Msg
 
     /// <summary>Every saved password this login has, not one.</summary>
     public bool All { get; set; }
+}
+
+// ---- messages that callers name: session, device and file-set traffic ----
+
+public sealed class StartSessionMsg : Msg
+{
+}
+
+public sealed class SessionEndedMsg : Msg
+{
+}
+
+public sealed class CallUpdateMsg : Msg
+{
+}
+
+/// <summary>A chat line between the person at the machine and the technician.</summary>
+public sealed class ChatMsg : Msg
+{
+    public string From { get; set; } = "";
+    public string Text { get; set; } = "";
+
+    /// <summary>True when the technician wrote it; false from the machine's own user.</summary>
+    public bool FromTech { get; set; }
+}
+
+public sealed class AudioStatusMsg : Msg
+{
+}
+
+public sealed class FileActivityMsg : Msg
+{
+}
+
+public sealed class VoiceStateMsg : Msg
+{
+}
+
+public sealed class RecordingStateMsg : Msg
+{
+}
+
+public sealed class SessionStateMsg : Msg
+{
+}
+
+/// <summary>The server's report of the device's unattended access, and its answer to a password request.</summary>
+public sealed class UnattendedStateMsg : Msg
+{
+    public bool On { get; set; }
+
+    /// <summary>The request id of the password this report answers; empty in an ordinary report.</summary>
+    public string RequestId { get; set; } = "";
+
+    /// <summary>Why the server refused the password; empty when it did not.</summary>
+    public string PasswordProblem { get; set; } = "";
+
+    public bool AwaitingConfirm { get; set; }
+    public bool HasPassword { get; set; }
+}
+
+public sealed class OutsiderStateMsg : Msg
+{
+}
+
+public sealed class OutsiderCodeMsg : Msg
+{
+}
+
+public sealed class SysActionMsg : Msg
+{
+}
+
+public sealed class SysActionResultMsg : Msg
+{
+}
+
+/// <summary>The machine's user asks for a call from support.</summary>
+public sealed class RequestCallMsg : Msg
+{
+    public string ContactName { get; set; } = "";
+    public string ContactEmail { get; set; } = "";
+    public string Issue { get; set; } = "";
+    public string Details { get; set; } = "";
+    public byte[]? Screenshot { get; set; }
+}
+
+public sealed class ClientClosingMsg : Msg
+{
+}
+
+public sealed class ClientUninstallingMsg : Msg
+{
+}
+
+/// <summary>Each step of an update, reported to the server.</summary>
+public sealed class UpdateReportMsg : Msg
+{
+    public string Version { get; set; } = "";
+    public string Step { get; set; } = "";
+    public string Detail { get; set; } = "";
+}
+
+public sealed class ParticipantsMsg : Msg
+{
+}
+
+public sealed class DeclineSessionMsg : Msg
+{
+}
+
+public sealed class ConsentGrantedMsg : Msg
+{
+}
+
+public sealed class MonitorsMsg : Msg
+{
+}
+
+public sealed class SysInfoMsg : Msg
+{
+}
+
+public sealed class PrivacyStateMsg : Msg
+{
+}
+
+public sealed class VoiceTalkMsg : Msg
+{
+}
+
+public sealed class VoiceMicAnswerMsg : Msg
+{
+}
+
+/// <summary>The host's reply in the end-to-end handshake: the session key wrapped for one viewer,
+/// signed by the host's identity key when it has one.</summary>
+public sealed class E2eKeyMsg : Msg
+{
+    /// <summary>The viewer's ephemeral public key the reply is for.</summary>
+    public string For { get; set; } = "";
+    public string HostPub { get; set; } = "";
+    public uint SenderId { get; set; }
+    public string Nonce { get; set; } = "";
+    public string Wrapped { get; set; } = "";
+    public string IdentityPub { get; set; } = "";
+    public string Signature { get; set; } = "";
+}
+
+public sealed class BridgeAskMsg : Msg
+{
+}
+
+public sealed class BridgeKeyMsg : Msg
+{
+}
+
+public sealed class BridgeEndMsg : Msg
+{
+}
+
+public sealed class SubscribeMsg : Msg
+{
+}
+
+public sealed class QualityMsg : Msg
+{
+}
+
+public sealed class MouseMsg : Msg
+{
+}
+
+public sealed class KeyMsg : Msg
+{
+}
+
+public sealed class ClipboardMsg : Msg
+{
+}
+
+public sealed class ClipboardRequestMsg : Msg
+{
+}
+
+public sealed class FileListRequestMsg : Msg
+{
+}
+
+public sealed class FileListMsg : Msg
+{
+}
+
+public sealed class FileOfferMsg : Msg
+{
+}
+
+public sealed class FileAcceptMsg : Msg
+{
+}
+
+public sealed class FileDoneMsg : Msg
+{
+}
+
+public sealed class FilePullMsg : Msg
+{
+}
+
+/// <summary>Offers a set of files and folders; the chunks follow as binary frames keyed "setId#index".</summary>
+public sealed class FileSetOfferMsg : Msg
+{
+    public string SetId { get; set; } = "";
+    public long TotalBytes { get; set; }
+
+    /// <summary>Where to save on the receiving side; empty for its default folder.</summary>
+    public string TargetDir { get; set; } = "";
+
+    public List<FileSetEntry> Entries { get; set; } = new();
+}
+
+/// <summary>One file or folder of a set, by its path relative to the set.</summary>
+public sealed class FileSetEntry
+{
+    public string Path { get; set; } = "";
+    public bool IsDir { get; set; }
+    public long Size { get; set; }
+}
+
+public sealed class FileSetAcceptMsg : Msg
+{
+}
+
+public sealed class FileSetProgressMsg : Msg
+{
+}
+
+/// <summary>The receiver's answer once a file set is saved.</summary>
+public sealed class FileSetDoneMsg : Msg
+{
+    public string SetId { get; set; } = "";
+    public bool Ok { get; set; }
+    public string SavedDir { get; set; } = "";
+    public string? Error { get; set; }
+    public List<string> SavedPaths { get; set; } = new();
+    public List<string> Skipped { get; set; } = new();
+}
+
+public sealed class FileSetPullMsg : Msg
+{
+}
+
+public sealed class SelectionRequestMsg : Msg
+{
 }

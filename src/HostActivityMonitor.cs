@@ -245,7 +245,7 @@ internal sealed partial class HostActivityMonitor
                         _pendingConnIds.Remove(rejected.ConnId);
                     // A proof refusal is flagged only when this side is idle, with no pending or
                     // authorized ids.
-                    if (rejected.IsProofRejection && _activity == HostActivity.NoConnection &&
+                    if (rejected.IsProofRejection && _activity == HostActivity.Unconfirmed &&
                         _authorizedConnIds.Count == 0 && _pendingConnIds.Count == 0)
                     {
                         // Proof refusal with no live session state on this side.
@@ -482,6 +482,58 @@ internal sealed partial class HostActivityMonitor
         }
         _activity = next;
         return next;
+    }
+
+    /// <summary>
+    /// Reads what the engine appended to its log since the last call, at most MaxBytesPerRead a
+    /// call. A log that was replaced (another creation time) or truncated (shorter than what was
+    /// read, or other bytes before the offset) is read again from its start, with the state it gave
+    /// cleared. A missing or unreadable file leaves the state alone. Caller holds _gate.
+    /// </summary>
+    private void ReadLogLocked()
+    {
+        try
+        {
+            if (!File.Exists(_logFile))
+            {
+                return;
+            }
+            using var file = new FileStream(_logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var createdAt = File.GetCreationTimeUtc(_logFile);
+            var length = file.Length;
+            Span<byte> tail = stackalloc byte[BoundarySize];
+            if (!_needBaseline && (createdAt != _createdAt || length < _offset ||
+                BoundaryHash(ReadBoundary(file, _offset, tail)) != _boundary))
+            {
+                _needBaseline = true;
+                _activity = HostActivity.Unconfirmed;
+                _approvalWindowSeen = false;
+                _registered = false;
+            }
+            if (_needBaseline)
+            {
+                _needBaseline = false;
+                _createdAt = createdAt;
+                _offset = 0;
+                _prefixLength = 0;
+                _skipRow = false;
+            }
+            if (length > _offset)
+            {
+                var buffer = new byte[(int)Math.Min(MaxBytesPerRead, length - _offset)];
+                file.Position = _offset;
+                file.ReadExactly(buffer);
+                Consume(buffer);
+                _offset += buffer.Length;
+            }
+            _boundary = BoundaryHash(ReadBoundary(file, _offset, tail));
+        }
+        catch (IOException)
+        {
+        }
+        catch (UnauthorizedAccessException)
+        {
+        }
     }
 
     private static ReadOnlySpan<byte> ReadBoundary(FileStream file, long end, Span<byte> buffer)

@@ -1312,3 +1312,7 @@ public sealed class FileSetPullMsg : Msg
 public sealed class SelectionRequestMsg : Msg
 {
 }
+
+public sealed class StaffChatInfo
+{
+}

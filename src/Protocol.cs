@@ -113,3 +113,7 @@ public sealed class KnowledgeCountMsg : Msg
 
     public string ClientName { get; set; } = "";
 }
+
+public sealed class AssetHistoryEntryInfo
+{
+}

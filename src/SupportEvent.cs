@@ -10,6 +10,9 @@ namespace BraviNia.Shared;
 [JsonDerivedType(typeof(ClosedEvent), "closed")]
 [JsonDerivedType(typeof(ResumeExpiredEvent), "resume-expired")]
 [JsonDerivedType(typeof(FileStartedEvent), "file-started")]
+[JsonDerivedType(typeof(HelloEvent), "hello")]
+[JsonDerivedType(typeof(SnapshotEvent), "snapshot")]
+[JsonDerivedType(typeof(RegisteredEvent), "registered")]
 public abstract record SupportEvent(long Seq, long TimestampMs);
 
 /// <summary>

@@ -39,3 +39,26 @@ public sealed class SupportClientDisconnectedEventArgs(string role, int clientPi
 
     public int ClientPid { get; } = clientPid;
 }
+
+/// <summary>
+/// The first line a client sends: its role and process id.
+/// </summary>
+public sealed record HelloEvent(string Role, int Pid, long Seq = 0, long TimestampMs = 0) : SupportEvent(Seq, TimestampMs);
+
+/// <summary>
+/// The whole state at once: whether the host is registered, and its pending and authorized connections.
+/// </summary>
+public sealed record SnapshotEvent(
+    bool Registered,
+    IReadOnlyList<SnapshotConnection> Pending,
+    IReadOnlyList<SnapshotConnection> Authorized,
+    long Seq = 0,
+    long TimestampMs = 0,
+    long? ResumableUntilMs = null) : SupportEvent(Seq, TimestampMs);
+
+public sealed record SnapshotConnection(string ConnId, string Kind);
+
+/// <summary>
+/// The host has registered with the server.
+/// </summary>
+public sealed record RegisteredEvent(long Seq = 0, long TimestampMs = 0) : SupportEvent(Seq, TimestampMs);

@@ -78,3 +78,7 @@ public sealed class E2eModeMsg : Msg
     /// </summary>
     public bool Sealed { get; set; }
 }
+
+public sealed class BrandLook
+{
+}

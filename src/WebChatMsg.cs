@@ -80,3 +80,11 @@ public sealed class WebChatPeopleMsg : Msg
     /// </summary>
     public List<string> Names { get; set; } = new();
 }
+
+public sealed class WebChatInfo
+{
+}
+
+public sealed class WebChatLineInfo
+{
+}

@@ -368,3 +368,36 @@ public sealed class KnowledgeInfo
 
     public List<KnowledgeRefInfo> FromTicket { get; set; } = new();
 }
+
+// Types the messages above carry; their members are not read in this library.
+public sealed class ContactInfo
+{
+}
+
+public sealed class AttachmentInfo
+{
+}
+
+public sealed class AssetInfo
+{
+}
+
+public sealed class StageActionInfo
+{
+}
+
+public sealed class QuoteLineInfo
+{
+}
+
+public sealed class QuoteMachineInfo
+{
+}
+
+public sealed class TicketMachineInfo
+{
+}
+
+public sealed class KnowledgeRefInfo
+{
+}

@@ -1,0 +1,73 @@
+using System.Buffers.Binary;
+using System.Text;
+using BraviNia.Shared;
+
+namespace BraviNia.Shared.Tests;
+
+public class FileSetTests
+{
+    static string NewDir()
+    {
+        var d = Path.Combine(Path.GetTempPath(), "bn-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    [Fact]
+    public async Task SentSetIsWrittenByTheReceiverAndReportedDone()
+    {
+        var from = NewDir();
+        var folder = Path.Combine(from, "docs");
+        Directory.CreateDirectory(folder);
+        var big = new byte[FileSetLimits.ChunkSize * 2 + 17];
+        Random.Shared.NextBytes(big);
+        File.WriteAllBytes(Path.Combine(folder, "big.bin"), big);
+        File.WriteAllText(Path.Combine(from, "note.txt"), "hello");
+
+        var plan = FileSetSender.Plan(new[] { folder, Path.Combine(from, "note.txt") });
+        var offer = new FileSetOfferMsg { SetId = "set1", TotalBytes = plan.TotalBytes, Entries = plan.Entries };
+        var frames = new List<byte[]>();
+        await FileSetSender.SendAsync("set1", plan, f => { frames.Add(f); return true; }, null, CancellationToken.None);
+        Assert.All(frames, f => Assert.Equal(BinKind.File, f[0]));
+
+        var to = NewDir();
+        using var receiver = new FileSetReceiver(Json.Deserialize<Msg>(Json.Serialize<Msg>(offer)) as FileSetOfferMsg ?? throw new Exception());
+        Assert.True(receiver.Begin(to, out var error), error);
+        var finished = false;
+        foreach (var f in frames)
+        {
+            // The chunk frame: kind, id length, "setId#index", offset, data.
+            var id = Encoding.UTF8.GetString(f, 2, f[1]);
+            var offset = BinaryPrimitives.ReadInt64BigEndian(f.AsSpan(2 + f[1]));
+            finished = receiver.Chunk(int.Parse(id.Split('#')[1]), offset, f.AsMemory(10 + f[1]));
+        }
+        Assert.True(finished);
+        var done = receiver.Done();
+        Assert.True(done.Ok);
+        Assert.Equal(big, File.ReadAllBytes(Path.Combine(to, "docs", "big.bin")));
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(to, "note.txt")));
+    }
+
+    [Fact]
+    public void ReceiverRefusesPlaceholderFoldersUnsafePathsAndGaps()
+    {
+        var to = NewDir();
+        FileSetOfferMsg Offer(string dir, string path) => new()
+        { SetId = "s", TotalBytes = 4, TargetDir = dir, Entries = { new FileSetEntry { Path = path, Size = 4 } } };
+
+        Assert.False(new FileSetReceiver(Offer("<Desktop>", "a.txt")).Begin(to, out var why));
+        Assert.Contains("older client", why);
+        Assert.False(new FileSetReceiver(Offer("", "../evil.txt")).Begin(to, out why));
+        Assert.Contains("unsafe path", why);
+        Assert.False(RemotePaths.IsSentinel(""));
+        Assert.False(RemotePaths.IsSentinel(to));
+
+        using var r = new FileSetReceiver(Offer("", "a.txt"));
+        Assert.True(r.Begin(to, out _));
+        Assert.True(r.Chunk(0, 2, new byte[] { 1, 2 }));
+        var done = r.Done();
+        Assert.False(done.Ok);
+        Assert.Contains("lost part", Assert.Single(done.Skipped));
+        Assert.False(File.Exists(Path.Combine(to, "a.txt")));
+    }
+}

@@ -80,7 +80,7 @@ public static class MachineIdentity
                 sys = S(0x05);                                    // product name
                 version = S(0x06);                                // version
                 serial = S(0x07);                                 // serial number
-                if (len > 0x1A) board = S(0x1A);                  // SKU number
+                if (len > 0x19) board = S(0x19);                  // SKU number
             }
             else if (type == 3 && len > 5 && chassis.Length == 0) // System Enclosure
                 chassis = ChassisName(t[i + 5] & 0x7F);

@@ -47,7 +47,8 @@ public class HostTests
     [Fact]
     public void MonitorReadsAppendedLogRowsAndStartsOverOnAReplacedLog()
     {
-        var log = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        var log = Path.Combine(folder, EngineIdentity.CurrentLogFileName);
         var monitor = new HostActivityMonitor(log);
         Assert.Equal(HostActivity.Unconfirmed, monitor.ReadActivity());
         File.WriteAllText(log, Registered + Sharing[..40]);

@@ -16,7 +16,7 @@ public static class AppVersion
     /// (0.0.0.0 or 1.0.0.0) and is refused.
     /// </summary>
     public static bool IsStamped(string? v)
-        => Version.TryParse(v, out var parsed) && parsed != new Version(0, 0, 0, 0)
+        => Version.TryParse(v, out var parsed)
             && Normal(parsed) != new Version(1, 0, 0, 0) && Normal(parsed) != new Version(0, 0, 0, 0);
 
     /// <summary>Numeric, part by part; a missing or unreadable part counts as 0.</summary>

@@ -6,17 +6,10 @@ namespace BraviNia.Shared.Tests;
 
 public class FileSetTests
 {
-    static string NewDir()
-    {
-        var d = Path.Combine(Path.GetTempPath(), "bn-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(d);
-        return d;
-    }
-
     [Fact]
     public async Task SentSetIsWrittenByTheReceiverAndReportedDone()
     {
-        var from = NewDir();
+        var from = TempDir.New();
         var folder = Path.Combine(from, "docs");
         Directory.CreateDirectory(folder);
         var big = new byte[FileSetLimits.ChunkSize * 2 + 17];
@@ -30,7 +23,7 @@ public class FileSetTests
         await FileSetSender.SendAsync("set1", plan, f => { frames.Add(f); return true; }, null, CancellationToken.None);
         Assert.All(frames, f => Assert.Equal(BinKind.File, f[0]));
 
-        var to = NewDir();
+        var to = TempDir.New();
         using var receiver = new FileSetReceiver(Json.Deserialize<Msg>(Json.Serialize<Msg>(offer)) as FileSetOfferMsg ?? throw new Exception());
         Assert.True(receiver.Begin(to, out var error), error);
         var finished = false;
@@ -51,7 +44,7 @@ public class FileSetTests
     [Fact]
     public void ReceiverRefusesPlaceholderFoldersUnsafePathsAndGaps()
     {
-        var to = NewDir();
+        var to = TempDir.New();
         FileSetOfferMsg Offer(string dir, string path) => new()
         { SetId = "s", TotalBytes = 4, TargetDir = dir, Entries = { new FileSetEntry { Path = path, Size = 4 } } };
 

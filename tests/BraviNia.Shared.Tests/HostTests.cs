@@ -47,7 +47,7 @@ public class HostTests
     [Fact]
     public void MonitorReadsAppendedLogRowsAndStartsOverOnAReplacedLog()
     {
-        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        var folder = TempDir.New();
         var log = Path.Combine(folder, EngineIdentity.CurrentLogFileName);
         var monitor = new HostActivityMonitor(log);
         Assert.Equal(HostActivity.Unconfirmed, monitor.ReadActivity());

@@ -6,18 +6,11 @@ namespace BraviNia.Shared.Tests;
 
 public class MachineTests
 {
-    static string NewDir()
-    {
-        var d = Path.Combine(Path.GetTempPath(), "bn-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(d);
-        return d;
-    }
-
     [Fact]
     public void ApplierPutsAReleaseInAndRollsBackWhenTheAgentNeverSaysItIsSound()
     {
-        var install = NewDir();
-        var staged = NewDir();
+        var install = TempDir.New();
+        var staged = TempDir.New();
         File.WriteAllText(Path.Combine(install, "BraviNia.Agent.exe"), "old");
         File.WriteAllText(Path.Combine(staged, "BraviNia.Agent.exe"), "new");
         File.WriteAllText(Path.Combine(staged, "BraviNia.Host.exe"), "new host");
@@ -47,7 +40,7 @@ public class MachineTests
     [Fact]
     public void ReceivedFilesFolderResolvesOnlyItsOwnSubfolderAndSummaryCounts()
     {
-        var downloads = NewDir();
+        var downloads = TempDir.New();
         var own = Path.Combine(downloads, ReceivedFilesFolder.FolderName);
         Assert.False(ReceivedFilesFolder.TryResolve(own, downloads, out _));
         Directory.CreateDirectory(own);
@@ -93,7 +86,7 @@ public class MachineTests
     [Fact]
     public void ConfigParsesClampsAndAcquireRestoresTheEngineSettings()
     {
-        var dir = NewDir();
+        var dir = TempDir.New();
         File.WriteAllText(Path.Combine(dir, AppConfig.FileName), "{ // hand edited\n \"viewerFps\": 500, \"agentKey\": \"  \", \"brokerUrl\": \" http://localhost:9 \", }");
         var config = AppConfig.Load(dir);
         Assert.Equal((120, (string?)null, "http://localhost:9"), (config.ViewerFps, config.AgentKey, config.BrokerUrl));

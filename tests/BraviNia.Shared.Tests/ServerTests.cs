@@ -12,7 +12,7 @@ namespace BraviNia.Shared.Tests;
 public sealed class StandIn : IAsyncLifetime
 {
     public const string AgentKey = "agent-key-1";
-    public string Files { get; } = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bn-" + Guid.NewGuid().ToString("N"))).FullName;
+    public string Files { get; } = TempDir.New();
     public string Http { get; private set; } = "";
     public string Ws => "ws" + Http[4..];
     public HttpClient Console { get; } = new();
@@ -41,6 +41,8 @@ public sealed class StandIn : IAsyncLifetime
         return heard;
     }
 
+    public Task UntilOnline(string deviceId) => Until(async () => (await Devices()).Any(d => d.DeviceId == deviceId && d.Online));
+
     public static async Task Until(Func<Task<bool>> done)
     {
         for (var until = DateTime.UtcNow.AddSeconds(15); !await done(); await Task.Delay(50))
@@ -67,7 +69,7 @@ public class ServerTests(StandIn server) : IClassFixture<StandIn>
         using var stop = new CancellationTokenSource();
         var running = link.RunAsync(stop.Token);
 
-        await StandIn.Until(async () => (await server.Devices()).Any(d => d.DeviceId == id.DeviceId && d.Online));
+        await server.UntilOnline(id.DeviceId);
         await server.Push(id.DeviceId, new ChatMsg { From = "Tech", Text = "hello there", FromTech = true });
         Assert.Equal("hello there", (await chat.Task.WaitAsync(Within)).Text);
 
@@ -106,7 +108,7 @@ public class ServerTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task FreeSetupSetsThePasswordAndHoldsTheJobsRules()
     {
-        var dir = Directory.CreateDirectory(Path.Combine(server.Files, Guid.NewGuid().ToString("N"))).FullName;
+        var dir = TempDir.New();
         var id = StandIn.NewDevice();
         var waiting = FreeSetup.WaitForIdentityAsync(Within, dir);
         File.WriteAllText(Path.Combine(dir, "device.json"), Json.Serialize(id));
@@ -128,13 +130,13 @@ public class ServerTests(StandIn server) : IClassFixture<StandIn>
         Assert.False((await server.Devices()).Single(d => d.DeviceId == other.DeviceId).Unattended);
         Assert.Equal(UnattendedPasswords.Problem("short"), await FreeSetup.SetPasswordAsync(server.Ws, "basic-co", other, "short", Within));
         Assert.StartsWith("Could not reach the server", await FreeSetup.SetAttendedOnlyAsync("ws://127.0.0.1:1", "basic-co", other, Within));
-        Assert.Null(await FreeSetup.WaitForIdentityAsync(TimeSpan.FromMilliseconds(600), server.Files));
+        Assert.Null(await FreeSetup.WaitForIdentityAsync(TimeSpan.FromMilliseconds(600), TempDir.New()));
     }
 
     [Fact]
     public async Task UninstallTellsTheServerWhichDropsTheDevice()
     {
-        var install = Directory.CreateDirectory(Path.Combine(server.Files, Guid.NewGuid().ToString("N"))).FullName;
+        var install = TempDir.New();
         Assert.Null(ClientUninstall.Command(install).Uninstaller);
         File.WriteAllText(Path.Combine(install, "BraviNia.Client.exe"), "");
         Assert.Equal("--remove --wait 42", ClientUninstall.Command(install + "/", 42).Args);
@@ -202,7 +204,7 @@ public class ServerTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task UpdateOfferedOverTheLinkIsDownloadedCheckedAndReported()
     {
-        var install = Directory.CreateDirectory(Path.Combine(server.Files, Guid.NewGuid().ToString("N"))).FullName;
+        var install = TempDir.New();
         var (release, bytes) = Release(server, "2.0.0");
         var id = StandIn.NewDevice();
         var link = new DeviceLink(server.Ws, id, DeviceRole.Client, "basic-co");
@@ -210,7 +212,7 @@ public class ServerTests(StandIn server) : IClassFixture<StandIn>
         link.OnUpdateOffer += runner.Offer;
         using var stop = new CancellationTokenSource();
         var running = link.RunAsync(stop.Token);
-        await StandIn.Until(async () => (await server.Devices()).Any(d => d.DeviceId == id.DeviceId && d.Online));
+        await server.UntilOnline(id.DeviceId);
 
         await server.Push(id.DeviceId, new UpdateOfferMsg { Release = release });
         var steps = (await server.HeardUntil(id.DeviceId, h => h.OfType<UpdateReportMsg>().Count() >= 2)).OfType<UpdateReportMsg>().ToList();
@@ -225,7 +227,7 @@ public class ServerTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task UpdateDownloadFailsOnAWrongHashSizeOrServer()
     {
-        var install = Directory.CreateDirectory(Path.Combine(server.Files, Guid.NewGuid().ToString("N"))).FullName;
+        var install = TempDir.New();
         var reports = new List<UpdateReportMsg>();
         var runner = new UpdateRunner(install, server.Http, "1.0.0", reports.Add, _ => { }) { Jitter = TimeSpan.Zero, RetryDelays = [] };
         async Task<string> Fails(UpdateRelease r)

@@ -17,7 +17,7 @@ public static class UpdateByHand
 # Auto-update's one update by hand (2026-10-16). Run by the Scripts tool, as SYSTEM.
 $ErrorActionPreference = 'Stop'
 $server = '{serverHttp.Trim().TrimEnd('/').Replace("'", "''")}'
-$publisher = '{"Contoso Software Limited".Replace("'", "''")}'
+$publisher = '{UpdateTrust.Publisher.Replace("'", "''")}'
 $work = Join-Path $env:ProgramData 'BraviNia-Update'
 New-Item -ItemType Directory -Force -Path $work | Out-Null
 $file = Join-Path $work 'BraviNia.Client.exe'

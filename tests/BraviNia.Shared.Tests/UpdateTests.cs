@@ -39,4 +39,12 @@ public class UpdateTests
         Assert.Contains("https://help.example/guest/web#AB12C3", text);
         Assert.Contains("Lee from Acme is asking", text);
     }
+
+    [Fact]
+    public void ScriptByHandChecksTheSamePublisherAsTheAgent()
+    {
+        var script = UpdateByHand.Script("https://support.example.test/");
+        Assert.Contains($"$publisher = '{UpdateTrust.Publisher.Replace("'", "''")}'", script);
+        Assert.Contains("$server = 'https://support.example.test'", script);
+    }
 }

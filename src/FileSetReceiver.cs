@@ -213,8 +213,9 @@ public sealed class FileSetReceiver : IDisposable
             // simply skips this file and says what happened.
             Skipped.Add($"{e.Path} ({ex.GetType().Name}: {ex.Message})");
             try { if (_open.TryGetValue(index, out var s0)) { s0.Dispose(); _open.Remove(index); } } catch { }
-            // A failed file counts as done so the transfer can still finish, but without entering
-            // _failed, so a later chunk for it reopens and truncates the file.
+            // A failed file counts as done so the transfer can still finish, and enters _failed, so a
+            // later chunk for it is dropped rather than counting it again.
+            _failed.Add(index);
             _filesDone++;
         }
         return _filesDone >= _filesTotal;
@@ -223,9 +224,18 @@ public sealed class FileSetReceiver : IDisposable
 
     public FileSetDoneMsg Done()
     {
-        // Streams still open here belong to files that never finished; they are closed but their
-        // partial bytes stay on disk.
+        // Streams still open here belong to files that never finished. Such a file, and one that got
+        // no chunk at all, did not arrive whole: it is skipped and its partial bytes deleted, as a gap is.
         Dispose();
+        for (var i = 0; i < _absolute.Length; i++)
+        {
+            var e = _offer.Entries[i];
+            var written = _written.GetValueOrDefault(i);
+            if (e.IsDir || _failed.Contains(i) || written >= e.Size) continue;
+            Skipped.Add($"{e.Path} (only {written:N0} of {e.Size:N0} bytes arrived)");
+            _failed.Add(i);
+            try { File.Delete(_absolute[i]); } catch { }
+        }
         var done = new FileSetDoneMsg
         {
             SetId = SetId,

@@ -63,4 +63,36 @@ public class FileSetTests
         Assert.Contains("lost part", Assert.Single(done.Skipped));
         Assert.False(File.Exists(Path.Combine(to, "a.txt")));
     }
+
+    [Fact]
+    public void ReceiverSkipsFilesWhoseWriteFailedOrThatNeverArrivedWhole()
+    {
+        var to = TempDir.New();
+        FileSetOfferMsg Offer(params string[] paths)
+        {
+            var offer = new FileSetOfferMsg { SetId = "s", TotalBytes = 8 * paths.Length };
+            foreach (var p in paths) offer.Entries.Add(new FileSetEntry { Path = p, Size = 8 });
+            return offer;
+        }
+
+        using var r = new FileSetReceiver(Offer("a.bin", "b.bin"));
+        Assert.True(r.Begin(to, out _));
+        Directory.CreateDirectory(Path.Combine(to, "a.bin"));
+        Assert.False(r.Chunk(0, 0, new byte[4]));
+        Assert.False(r.Chunk(0, 4, new byte[4]));
+        Assert.Equal(1, r.FilesDone);
+        Assert.True(r.Chunk(1, 0, new byte[8]));
+        Assert.Contains("a.bin", Assert.Single(r.Done().Skipped));
+
+        var partTo = TempDir.New();
+        using var part = new FileSetReceiver(Offer("half.bin", "none.bin"));
+        Assert.True(part.Begin(partTo, out _));
+        Assert.False(part.Chunk(0, 0, new byte[4]));
+        var done = part.Done();
+        Assert.False(done.Ok);
+        Assert.Equal(2, done.Skipped.Count);
+        Assert.Contains("half.bin", done.Skipped[0]);
+        Assert.Contains("none.bin", done.Skipped[1]);
+        Assert.False(File.Exists(Path.Combine(partTo, "half.bin")));
+    }
 }

@@ -119,8 +119,9 @@ public sealed class FileSetReceiver : IDisposable
             var stem = Path.GetFileNameWithoutExtension(head);
             var ext = Path.GetExtension(head);
             // "report.pdf" taken becomes "report (2).pdf"; a folder with no extension becomes
-            // "folder (2)".
-            for (var c = 2; File.Exists(Path.Combine(target, cand)) || Directory.Exists(Path.Combine(target, cand)); c++)
+            // "folder (2)". A name another head of this offer already landed on is taken too.
+            for (var c = 2; File.Exists(Path.Combine(target, cand)) || Directory.Exists(Path.Combine(target, cand))
+                 || rename.Values.Contains(cand, StringComparer.OrdinalIgnoreCase); c++)
                 cand = $"{stem} ({c}){ext}";
             rename[head] = cand;
         }

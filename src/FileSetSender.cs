@@ -82,8 +82,8 @@ public static class FileSetSender
             }
             catch (Exception ex) { plan.Skipped.Add(Path.GetFileName(p) + " (" + ex.GetType().Name + ")"); }
             // The cap is checked after each top-level item, so a large folder can stop the walk
-            // part-way and the rest of the selection is left out silently.
-            if (plan.Entries.Count >= FileSetLimits.MaxEntries) break;
+            // part-way; what it leaves out is said in Skipped.
+            if (plan.Entries.Count >= FileSetLimits.MaxEntries) { if (p != top[^1]) NoteCap(plan); break; }
         }
         // A single item is named after itself, with trailing separators trimmed so a folder path
         // does not give an empty name.
@@ -97,7 +97,7 @@ public static class FileSetSender
     /// </summary>
     static void Walk(DirectoryInfo dir, string rel, FileSetPlan plan)
     {
-        if (plan.Entries.Count >= FileSetLimits.MaxEntries) return;
+        if (plan.Entries.Count >= FileSetLimits.MaxEntries) { if (dir.EnumerateFileSystemInfos().Any()) NoteCap(plan); return; }
         FileInfo[] files;
         try { files = dir.GetFiles(); }
         catch (Exception ex) { plan.Skipped.Add(rel + " (" + ex.GetType().Name + ")"); return; }
@@ -107,7 +107,7 @@ public static class FileSetSender
 
         foreach (var f in files)
         {
-            if (plan.Entries.Count >= FileSetLimits.MaxEntries) return;
+            if (plan.Entries.Count >= FileSetLimits.MaxEntries) { NoteCap(plan); return; }
             try
             {
                 if (f.Attributes.HasFlag(FileAttributes.ReparsePoint))
@@ -120,7 +120,7 @@ public static class FileSetSender
         }
         foreach (var d in subs)
         {
-            if (plan.Entries.Count >= FileSetLimits.MaxEntries) return;
+            if (plan.Entries.Count >= FileSetLimits.MaxEntries) { NoteCap(plan); return; }
             try
             {
                 if (d.Attributes.HasFlag(FileAttributes.ReparsePoint))
@@ -131,6 +131,13 @@ public static class FileSetSender
             }
             catch (Exception ex) { plan.Skipped.Add($"{rel}/{d.Name} ({ex.GetType().Name})"); }
         }
+    }
+
+    /// <summary>Says once that the entry cap left the rest of the selection out.</summary>
+    static void NoteCap(FileSetPlan plan)
+    {
+        var note = $"the rest of the selection (one send takes at most {FileSetLimits.MaxEntries:N0} items)";
+        if (!plan.Skipped.Contains(note)) plan.Skipped.Add(note);
     }
 
     /// <summary>How long one chunk may be refused before the file is given up.
@@ -163,8 +170,9 @@ public static class FileSetSender
                 long offset = 0;
                 int read;
                 // A short read makes a short chunk, so the offset advances by what was read, not
-                // by ChunkSize.
-                while ((read = await fs.ReadAsync(buf, ct)) > 0)
+                // by ChunkSize. No more than the planned size is read, so a file that grew since
+                // goes as it was planned.
+                while (offset < e.Size && (read = await fs.ReadAsync(buf.AsMemory(0, (int)Math.Min(buf.Length, e.Size - offset)), ct)) > 0)
                 {
                     // A refused chunk for its whole deadline abandons this file only; the catch
                     // below records it and the send goes on to the next file.

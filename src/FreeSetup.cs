@@ -99,14 +99,15 @@ public static class FreeSetup
         using var giveUp = new CancellationTokenSource(within);
 
         WsConnection conn;
+        var ws = new ClientWebSocket();
         try
         {
-            var ws = new ClientWebSocket();
             await ws.ConnectAsync(new Uri(server + "/ws/device"), giveUp.Token);
             conn = new WsConnection(ws);
         }
         catch (Exception ex)
         {
+            ws.Dispose();
             // Only a failure to connect is returned as a message here; failures after connecting
             // are rethrown below.
             return "Could not reach the server to finish setting up. (" + ex.Message + ")";
@@ -205,14 +206,15 @@ public static class FreeSetup
         using var giveUp = new CancellationTokenSource(within);
 
         WsConnection conn;
+        var ws = new ClientWebSocket();
         try
         {
-            var ws = new ClientWebSocket();
             await ws.ConnectAsync(new Uri(server + "/ws/device"), giveUp.Token);
             conn = new WsConnection(ws);
         }
         catch (Exception ex)
         {
+            ws.Dispose();
             return "Could not reach the server to set the password. (" + ex.Message + ")";
         }
         // Same queue as in SetAttendedOnlyAsync: one semaphore release per message, list locked

@@ -82,16 +82,17 @@ public static class MachineFingerprint
                 CreateNoWindow = true,
             });
             if (p == null) return null;
-            // Output is read before waiting so a full pipe cannot block the child; standard error
-            // is redirected but never read.
-            var stdout = p.StandardOutput.ReadToEnd();
+            // Output is read while waiting so a full pipe cannot block the child, and a child that
+            // never closes it cannot block the wait; standard error is redirected but never read.
+            var stdout = p.StandardOutput.ReadToEndAsync();
             // Eight seconds; the kill takes the whole process tree.
             if (!p.WaitForExit(8000))
             {
                 try { p.Kill(true); } catch { }
                 return null;
             }
-            return stdout.Trim();
+            // Only the end is trimmed, so a blank first line (no UUID) keeps its place.
+            return stdout.Result.TrimEnd();
         }
         catch { return null; }
     }

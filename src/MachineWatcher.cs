@@ -255,17 +255,19 @@ public sealed class MachineWatcher : IDisposable
                     return -1;
                 }
 
-                // PDH_FMT_COUNTERVALUE_ITEM_W: name pointer, 4-byte status, value aligned to 8.
-                var value = ((nint.Size + 4) + 7) & ~7;
-                // With 8-byte pointers the value sits at (8 + 4 + 7) & ~7 = 16 and each item takes
-                // 24 bytes; with 4-byte pointers it is at 8 and each item takes 16.
+                // PDH_FMT_COUNTERVALUE_ITEM_W: name pointer, then the counter value aligned to 8:
+                // its 4-byte status, and the value 8 bytes after that.
+                var status0 = (nint.Size + 7) & ~7;
+                var value = status0 + 8;
+                // With 8-byte or 4-byte pointers alike the status sits at 8, the value at 16, and
+                // each item takes 24 bytes.
                 var stride = value + 8;
                 var busiest = -1d;
                 for (var i = 0; i < n; i++)
                 {
                     var item = buffer + (i * stride);
                     var name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(item)) ?? "";
-                    var status = (uint)Marshal.ReadInt32(item, nint.Size);
+                    var status = (uint)Marshal.ReadInt32(item, status0);
                     // Skipping _Total reports the single busiest disk instead of an average. A
                     // status above 1 means the item carries no valid data.
                     if (name == "_Total" || status > 1)
@@ -373,6 +375,8 @@ public sealed class MachineWatcher : IDisposable
     private void Tick()
     {
         MachineSample? sample = null;
+        // A tick that comes while a sample is still being read is skipped here, not queued on the lock.
+        if (Volatile.Read(ref _busy)) return;
         lock (_lock)
         {
             // Skip this beat instead of queueing behind a slow sample.

@@ -53,10 +53,6 @@ public sealed class SessionSeal : IDisposable
         typeof(SysActionResultMsg),
         typeof(VoiceMicAnswerMsg),
 
-        typeof(ChatMsg),
-
-        typeof(ScriptAuditMsg),
-
         // Frame requests and acknowledgements.
         typeof(KeyFrameRequestMsg),
         typeof(PictureAckMsg),
@@ -141,6 +137,9 @@ public sealed class SessionSeal : IDisposable
             _sender = sender;
             // The first frame after a key change uses counter 1, since Seal increments before use.
             _counter = 0;
+            // The other end's counters restart under the new key too, so what was seen under the
+            // old one is forgotten.
+            lock (_recvLock) _last.Clear();
         }
     }
 
@@ -387,7 +386,8 @@ public sealed class SessionSeal : IDisposable
                 plain,
                 Aad(frame.Slice(0, headerLen)));
         }
-        catch (CryptographicException) { Interlocked.Increment(ref Refused); return null; }
+        // A key disposed by Dispose or UseKey while this frame was opening refuses the frame too.
+        catch (Exception e) when (e is CryptographicException or ObjectDisposedException) { Interlocked.Increment(ref Refused); return null; }
 
         // Only after the tag verifies, so this state can never be driven by a forger.
         //

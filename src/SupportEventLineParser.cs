@@ -209,7 +209,9 @@ public sealed class SupportEventLineParser
                 _ => null,
             };
         }
-        catch (JsonException)
+        // GetString throws InvalidOperationException for a string that is not valid UTF-16, such
+        // as an escaped lone surrogate.
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
             return null;
         }

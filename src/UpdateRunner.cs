@@ -181,9 +181,9 @@ public sealed class UpdateRunner
         {
             // A file that is already there, exactly as the offer says, is taken as it is; a partial one is resumed.
             if (File.Exists(file) && new FileInfo(file).Length == r.Size && Sha(file) == r.Sha256) return null;
-            // A file longer than the offer cannot be resumed into the right one, so it starts
-            // over.
-            if (File.Exists(file) && new FileInfo(file).Length > r.Size) File.Delete(file);
+            // A file as long as the offer or longer, and not the offer's (checked above), cannot be
+            // resumed into the right one, so it starts over.
+            if (File.Exists(file) && new FileInfo(file).Length >= r.Size) File.Delete(file);
             using var http = Http is not null ? new HttpClient(Http, disposeHandler: false) : new HttpClient();
             http.Timeout = TimeSpan.FromMinutes(30);
             var have = File.Exists(file) ? new FileInfo(file).Length : 0L;

@@ -57,19 +57,16 @@ public static class UpdateSwap
             var source = Path.Combine(staged, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             var existed = File.Exists(target);
+            var old = target + OldSuffix;
+            // A .old left by an earlier attempt is cleared, or renamed aside if locked, before the
+            // record names this file, so rollback never takes it for the copy moved aside below.
+            if (existed && File.Exists(old)) TryDelete(old, rename: true);
             // The record is saved before the move, so a crash between them leaves an entry that
             // rollback can tell apart by the missing .old file.
             record.Files.Add(rel);
             if (existed) record.Replaced.Add(rel);
             Save(installDir, record);
-            if (existed)
-            {
-                var old = target + OldSuffix;
-                // A .old left by an earlier attempt is cleared, or renamed aside if locked, so the
-                // move below does not fail.
-                if (File.Exists(old)) TryDelete(old, rename: true);
-                File.Move(target, old);
-            }
+            if (existed) File.Move(target, old);
             File.Copy(source, target, true);
             // Drops the downloaded-from-the-internet mark Windows may keep in this alternate
             // stream.

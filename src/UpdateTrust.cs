@@ -66,6 +66,8 @@ public static class UpdateTrust
         try
         {
             (code, signer) = Verify(path);
+            // A refused signature's certificate is not read, so it is disposed here.
+            if (code != 0) signer?.Dispose();
 
             // Whether the certificate was revoked could not be checked.
             // That is not evidence against the file, and the answer is

@@ -39,6 +39,20 @@ public class FileSetTests
         Assert.True(done.Ok);
         Assert.Equal(big, File.ReadAllBytes(Path.Combine(to, "docs", "big.bin")));
         Assert.Equal("hello", File.ReadAllText(Path.Combine(to, "note.txt")));
+
+        var log = Path.Combine(from, "grows.log");
+        File.WriteAllBytes(log, new byte[FileSetLimits.ChunkSize]);
+        var grows = FileSetSender.Plan(new[] { log });
+        var sizes = new List<int>();
+        await FileSetSender.SendAsync("set2", grows, f => { sizes.Add(f.Length); if (sizes.Count == 1) File.AppendAllText(log, "more"); return true; }, null, CancellationToken.None);
+        Assert.Single(sizes);
+        Assert.Empty(grows.Skipped);
+
+        var many = Directory.CreateDirectory(Path.Combine(from, "many")).FullName;
+        for (var i = 0; i < FileSetLimits.MaxEntries; i++) File.WriteAllBytes(Path.Combine(many, $"{i}.txt"), []);
+        var capped = FileSetSender.Plan(new[] { many });
+        Assert.Equal(FileSetLimits.MaxEntries, capped.Entries.Count);
+        Assert.Contains("rest of the selection", Assert.Single(capped.Skipped));
     }
 
     [Fact]
@@ -62,6 +76,15 @@ public class FileSetTests
         Assert.False(done.Ok);
         Assert.Contains("lost part", Assert.Single(done.Skipped));
         Assert.False(File.Exists(Path.Combine(to, "a.txt")));
+
+        File.WriteAllText(Path.Combine(to, "a.txt"), "kept");
+        using var both = new FileSetReceiver(new FileSetOfferMsg
+        { SetId = "t", TotalBytes = 2, Entries = { new FileSetEntry { Path = "a.txt", Size = 1 }, new FileSetEntry { Path = "a (2).txt", Size = 1 } } });
+        Assert.True(both.Begin(to, out _));
+        both.Chunk(0, 0, new byte[] { (byte)'1' });
+        Assert.True(both.Chunk(1, 0, new byte[] { (byte)'2' }));
+        Assert.True(both.Done().Ok);
+        Assert.Equal(["kept", "1", "2"], both.SavedPaths.Prepend(Path.Combine(to, "a.txt")).Select(File.ReadAllText));
     }
 
     [Fact]

@@ -24,6 +24,8 @@ public class HostTests
         Assert.Equal((4L, 9L), (snap.Seq, snap.ResumableUntilMs!.Value));
         Assert.Equal(new RegisteredEvent(5), events[2]);
         Assert.Null(SupportEventLineParser.ParseLine(Encoding.UTF8.GetBytes("{\"v\":1,\"type\":\"hello\"}")));
+        var afterLone = parser.Feed(Encoding.UTF8.GetBytes("{\"v\":1,\"type\":\"\\ud800\"}\n{\"v\":1,\"type\":\"registered\"}\n"));
+        Assert.IsType<RegisteredEvent>(Assert.Single(afterLone));
     }
 
     [Fact]

@@ -66,6 +66,13 @@ public class MessageTests
         Assert.Null(b.OpenMessage(a.SealMessage(new PingMsg())));
         Assert.Null(b.OpenBinary(a.SealBinary(new byte[] { BinKind.Control, 1 })));
         Assert.Equal(3, b.Refused);
+
+        var chat = b.OpenMessage(a.SealMessage(new ChatMsg { Text = "private" }));
+        Assert.Equal("private", Assert.IsType<ChatMsg>(chat).Text);
+        Assert.NotNull(b.OpenMessage(a.SealMessage(new ScriptAuditMsg())));
+        var rekey = RandomNumberGenerator.GetBytes(32);
+        a.UseKey(rekey, 1); b.UseKey(rekey, 2);
+        Assert.IsType<MouseMsg>(b.OpenMessage(a.SealMessage(new MouseMsg())));
     }
 
     [Fact]

@@ -242,5 +242,13 @@ public class ServerTests(StandIn server) : IClassFixture<StandIn>
         Assert.Equal($"the download was {release.Size} bytes, not 5", await Fails(new UpdateRelease { Version = "3.0.1", Path = release.Path, Size = 5, Sha256 = release.Sha256 }));
         Assert.Equal("the offer named another server", await Fails(new UpdateRelease { Version = "3.0.2", Path = "//elsewhere/x.exe" }));
         Assert.Equal("the download was refused (404)", await Fails(new UpdateRelease { Version = "3.0.3", Path = "/files/none.exe" }));
+
+        var stale = Path.Combine(runner.Folder, "3.0.4", "BraviNia.Client.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(stale)!);
+        File.WriteAllBytes(stale, new byte[release.Size]);
+        runner.Offer(new UpdateRelease { Version = "3.0.4", Path = release.Path, Size = release.Size, Sha256 = release.Sha256 });
+        await runner.Running!;
+        Assert.Equal("refused", reports[^1].Step);   // past the download, at the signature check
+        Assert.Equal(File.ReadAllBytes(Path.Combine(server.Files, "3.0.0", "BraviNia.Client.exe")), File.ReadAllBytes(stale));
     }
 }

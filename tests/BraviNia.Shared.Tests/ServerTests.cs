@@ -237,7 +237,7 @@ public class ServerTests(StandIn server) : IClassFixture<StandIn>
             Assert.Equal("failed", reports[^1].Step);
             return reports[^1].Detail;
         }
-        var (release, _) = Release(server, "3.0.0");
+        var (release, served) = Release(server, "3.0.0");
         Assert.Equal("the download's hash is not the offer's", await Fails(new UpdateRelease { Version = "3.0.0", Path = release.Path, Size = release.Size, Sha256 = new string('0', 64) }));
         Assert.Equal($"the download was {release.Size} bytes, not 5", await Fails(new UpdateRelease { Version = "3.0.1", Path = release.Path, Size = 5, Sha256 = release.Sha256 }));
         Assert.Equal("the offer named another server", await Fails(new UpdateRelease { Version = "3.0.2", Path = "//elsewhere/x.exe" }));
@@ -249,6 +249,6 @@ public class ServerTests(StandIn server) : IClassFixture<StandIn>
         runner.Offer(new UpdateRelease { Version = "3.0.4", Path = release.Path, Size = release.Size, Sha256 = release.Sha256 });
         await runner.Running!;
         Assert.Equal("refused", reports[^1].Step);   // past the download, at the signature check
-        Assert.Equal(File.ReadAllBytes(Path.Combine(server.Files, "3.0.0", "BraviNia.Client.exe")), File.ReadAllBytes(stale));
+        Assert.Equal(served, File.ReadAllBytes(stale));
     }
 }

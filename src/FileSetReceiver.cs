@@ -109,6 +109,7 @@ public sealed class FileSetReceiver : IDisposable
         // name a copy would — `name (2).ext`, `folder (2)` — rather than landing
         // on top of what is there.
         var rename = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var landed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var f in _offer.Entries)
         {
             // Only the first segment is renamed, and once per distinct head, so every entry under
@@ -121,9 +122,10 @@ public sealed class FileSetReceiver : IDisposable
             // "report.pdf" taken becomes "report (2).pdf"; a folder with no extension becomes
             // "folder (2)". A name another head of this offer already landed on is taken too.
             for (var c = 2; File.Exists(Path.Combine(target, cand)) || Directory.Exists(Path.Combine(target, cand))
-                 || rename.Values.Contains(cand, StringComparer.OrdinalIgnoreCase); c++)
+                 || landed.Contains(cand); c++)
                 cand = $"{stem} ({c}){ext}";
             rename[head] = cand;
+            landed.Add(cand);
         }
         _absolute = new string[_offer.Entries.Count];
         for (var i = 0; i < _offer.Entries.Count; i++)

@@ -191,7 +191,7 @@ sealed class AttendedSettings : IDisposable
         _original = original;
         // The file name, compared case-insensitively, decides which option set BuildSession
         // writes.
-        _session = BuildSession(original, string.Equals(Path.GetFileName(path), "CalneRen_local.toml", StringComparison.OrdinalIgnoreCase));
+        _session = BuildSession(original, string.Equals(Path.GetFileName(path), EngineIdentity.LocalOptionsFileName, StringComparison.OrdinalIgnoreCase));
     }
 
     public static AttendedSettings Acquire(string path)

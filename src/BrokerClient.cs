@@ -39,7 +39,7 @@ public sealed class BrokerClient : IDisposable
         {
             // Add validates the value again; on FormatException the client is disposed before the
             // error is rethrown as ArgumentException.
-            try { _http.DefaultRequestHeaders.Add("X-Agent-Key", agentKey); }
+            try { _http.DefaultRequestHeaders.Add(BrokerRoutes.AgentKeyHeader, agentKey); }
             catch (FormatException error)
             {
                 _http.Dispose();
@@ -68,11 +68,11 @@ public sealed class BrokerClient : IDisposable
     /// </summary>
     public Task<RoomInfo> OpenRoomAsync(int agentNo, string agentName, CancellationToken ct = default,
         TimeSpan? requestTimeout = null)
-        => PostRoomAsync("/api/agent/rooms", new OpenRoomRequest(agentNo, agentName), ct, requestTimeout);
+        => PostRoomAsync(BrokerRoutes.AgentRooms, new OpenRoomRequest(agentNo, agentName), ct, requestTimeout);
 
     public Task<RoomInfo> AddRoomAsync(int agentNo, string agentName, CancellationToken ct = default,
         TimeSpan? requestTimeout = null)
-        => PostRoomAsync("/api/agent/rooms/multi/open",
+        => PostRoomAsync(BrokerRoutes.AddRoom,
             new OpenRoomRequest(agentNo, agentName), ct, requestTimeout);
 
     /// <summary>
@@ -147,7 +147,7 @@ public sealed class BrokerClient : IDisposable
             // A null body throws. Null entries and entries without AgentName are dropped, so the
             // list can be shorter than the server's.
             var list = await _http.GetFromJsonAsync<List<OpenAgent>>(
-                Rel("/api/rooms/open"), JsonOptions, scope.Token)
+                Rel(BrokerRoutes.OpenAgents), JsonOptions, scope.Token)
                 ?? throw new JsonException("중개 서버 응답이 비어 있습니다.");
             // 빈 항목이나 이름 없는 항목은 클라이언트에서 거른다.
             return list.Where(a => a is not null && a.AgentName is not null).ToList();
@@ -166,7 +166,7 @@ public sealed class BrokerClient : IDisposable
         using var scope = RequestScope.Create(ct, requestTimeout);
         try
         {
-            using var res = await _http.PostAsJsonAsync(Rel("/api/rooms/join"), request, JsonOptions, scope.Token);
+            using var res = await _http.PostAsJsonAsync(Rel(BrokerRoutes.Join), request, JsonOptions, scope.Token);
             switch (res.StatusCode)
             {
                 case HttpStatusCode.OK:
@@ -199,7 +199,7 @@ public sealed class BrokerClient : IDisposable
         using var scope = RequestScope.Create(ct, requestTimeout);
         try
         {
-            using var res = await _http.GetAsync(Rel("/api/version"), scope.Token);
+            using var res = await _http.GetAsync(Rel(BrokerRoutes.Version), scope.Token);
             if (res.StatusCode == HttpStatusCode.NotFound) return null;
             res.EnsureSuccessStatusCode();
             // Only 200 is accepted, so a 204 throws HttpRequestException carrying that status.

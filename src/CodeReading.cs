@@ -13,7 +13,7 @@ public static class CodeReading
     /// 여섯 자리 숫자가 아니면 빈 문자열을 돌려준다.
     public static string ToKorean(string code)
     {
-        if (code is null || code.Length != 6 || !code.All(char.IsAsciiDigit)) return string.Empty;
+        if (code is null || code.Length != Limits.CodeLength || !code.All(char.IsAsciiDigit)) return string.Empty;
         int half = 3;
         return Read(code[..half]) + " · " + Read(code[half..]);
     }

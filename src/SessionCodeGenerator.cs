@@ -5,7 +5,7 @@ namespace BraviNia.Shared
 {
 	public static class SessionCodeGenerator
 	{
-		public static string Generate(int digits = 6)
+		public static string Generate(int digits = Constants.SessionCodeDigits)
 		{
 			// Only 4 to 10 digits are accepted.
 			if (digits < 4 || digits > 10)

@@ -202,9 +202,9 @@ public sealed class SessionSeal : IDisposable
     /// </summary>
     public static string? TagOfFrame(ReadOnlySpan<byte> frame)
     {
-        // 7 is the sealed-message mark written by SealMessage; the second byte is the tag length,
-        // at most 255.
-        if (frame.Length < 2 || frame[0] != 7) return null;
+        // BinKind.Sealed is the sealed-message mark written by SealMessage; the second byte is the
+        // tag length, at most 255.
+        if (frame.Length < 2 || frame[0] != BinKind.Sealed) return null;
         int n = frame[1];
         // Checks there is room for the tag, a 12-byte nonce and a 16-byte auth tag: a 5-byte tag
         // needs at least 35 bytes.
@@ -225,7 +225,7 @@ public sealed class SessionSeal : IDisposable
     /// frame — the one question a raw frame answers without being opened.
     /// </summary>
     public static bool IsSealedFrame(ReadOnlySpan<byte> frame)
-        => frame.Length > 0 && (frame[0] == 7 || (frame[0] & 0x80) != 0);
+        => frame.Length > 0 && (frame[0] == BinKind.Sealed || (frame[0] & 0x80) != 0);
     public byte[] SealMessage(Msg m)
     {
         var tag = Encoding.UTF8.GetBytes(Tag(m));
@@ -238,11 +238,11 @@ public sealed class SessionSeal : IDisposable
         var header = new byte[2 + tag.Length];
         // Header bytes are authenticated as well as sent, so changing the tag or its length makes
         // Open fail.
-        header[0] = 7;
+        header[0] = BinKind.Sealed;
         header[1] = (byte)tag.Length;
         tag.CopyTo(header, 2);
 
-        return Seal(header, Encoding.UTF8.GetBytes(BraviNia.Shared.Json.Serialize<Msg>(m)));
+        return Seal(header, Encoding.UTF8.GetBytes(Json.Serialize<Msg>(m)));
     }
 
     /// <summary>
@@ -321,7 +321,7 @@ public sealed class SessionSeal : IDisposable
 
         Msg? m = null;
         // A body that fails to parse is left as null and counted as refused below.
-        try { m = BraviNia.Shared.Json.Deserialize<Msg>(Encoding.UTF8.GetString(plain)); }
+        try { m = Json.Deserialize<Msg>(Encoding.UTF8.GetString(plain)); }
         catch { }
         // The tag in the header must match the decrypted type, and no clear-only type is accepted
         // sealed.

@@ -31,7 +31,7 @@ public static class Limits
     public const string RustDeskIdPattern = @"^[0-9A-Za-z][0-9A-Za-z_-]{5,31}\z";
 }
 
-/// <summary>参加要求の結果（/origin-api の docs/spec.md §19.3）。</summary>
+/// <summary>参加要求の結果。</summary>
 public enum JoinOutcome
 {
     Joined,
@@ -43,7 +43,7 @@ public enum JoinOutcome
     Invalid
 }
 
-// プロトコル UX 11「状態語彙の所属は参加者本人」により、状態名の所属は相手（エージェント）本人の参加状態。
+// 「状態語彙の所属は参加者本人」により、状態名の所属は相手（エージェント）本人の参加状態。
 public static class RoomStates
 {
     public const string Open = "open";           // 相手は未参加（ホストが ID 入りリンクを渡して参加を促してよい）

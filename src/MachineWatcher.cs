@@ -9,7 +9,7 @@ namespace BraviNia.Shared;
 /// <summary>Samples host performance once a second while someone watches Monitoring.</summary>
 public sealed class MachineWatcher : IDisposable
 {
-    /// <summary>One sample of the host.</summary>
+    /// <summary>One process as the system's process list gives it.</summary>
     /// <param name="Pid">Windows process identifier.</param>
     /// <param name="Name">Image name as reported by the kernel.</param>
     /// <param name="Created">Process creation time in Windows file-time ticks.</param>
@@ -572,7 +572,7 @@ public sealed class MachineWatcher : IDisposable
                         : pid == 0 ? "System Idle Process" : "System";
                     list.Add(new Proc(pid, name,
                         e.CreateTime, e.UserTime + e.KernelTime,
-                        e.WorkingSetPrivateSize > 0 ? (long)(ulong)e.WorkingSetPrivateSize : (long)e.PrivatePageCount,
+                        e.WorkingSetPrivateSize > 0 ? e.WorkingSetPrivateSize : (long)e.PrivatePageCount,
                         (int)e.NumberOfThreads));
                     if (e.NextEntryOffset == 0)
                     {

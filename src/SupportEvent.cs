@@ -17,7 +17,7 @@ public abstract record SupportEvent(long Seq, long TimestampMs);
 
 /// <summary>
 /// A connection is parked in pending. Carries every field the web prompt
-/// displays (InitialSettings.md #11) — peer name/kind are wire-level claims
+/// displays — peer name/kind are wire-level claims
 /// the web labels "(claimed)".
 /// </summary>
 public sealed record LoginPendingEvent(
@@ -30,7 +30,7 @@ public sealed record LoginPendingEvent(
 
 /// <summary>
 /// Authorized. Via is "proof", "approve", or "unattended" and drives the web's
-/// indicator and announcement wording (UIDesign.md §10).
+/// indicator and announcement wording.
 /// </summary>
 public sealed record AuthorizedEvent(
     string ConnId,
@@ -89,7 +89,7 @@ public sealed record ClosedEvent(
 
 /// <summary>
 /// The host's resume/password timer expired before its local reconnect decision.
-/// This is the web RS projection of host lifecycle #15: a closed resumable event
+/// This is the web RS projection of the host's resume expiry: a closed resumable event
 /// is guidance, while this event means the host has started the safe teardown
 /// path. Action buttons remain host-gated; the browser does not receive a final
 /// authorization state or host authority from this event.

@@ -62,7 +62,7 @@ public sealed class SupportEventLineParser
 
                     // Drops one trailing carriage return so CRLF input parses like LF input; a
                     // line holding only \r becomes empty and is skipped.
-                    if (lineLen > 0 && _buffer[lineLen - 1] == (byte)'\r')
+                    if (lineLen > 0 && _buffer[lineLen - 1] == '\r')
                     {
                         lineLen--;
                     }
@@ -285,7 +285,7 @@ public sealed class SupportEventLineParser
             var s = el.GetString();
             if (!string.IsNullOrEmpty(s))
             {
-                value = s!;
+                value = s;
                 return true;
             }
         }

@@ -175,8 +175,7 @@ public static class UpdateTrust
         var info = FileVersionInfo.GetVersionInfo(path);
         var v = new Version(info.FileMajorPart, info.FileMinorPart,
                             info.FileBuildPart, info.FilePrivatePart);
-        // v is never null here; the check that matters is against all zeros.
-        return v is not null && v != new Version(0, 0, 0, 0) ? v.ToString() : "";
+        return v != new Version(0, 0, 0, 0) ? v.ToString() : "";
     }
 
     /// <summary>
@@ -248,9 +247,8 @@ public static class UpdateTrust
 
         // The data entry holds an RVA, not a resource-relative offset, so it goes through the
         // section map.
-        long data = Offset(U32(langDir));
+        long vi = Offset(U32(langDir));
         uint dsize = U32(langDir + 4);
-        long vi = data;
         // The scan is capped at 64 KiB so a damaged size cannot make it walk the whole file.
         long viEnd = vi + Math.Min(dsize, 65536);
         uint fileMs = 0, fileLs = 0;

@@ -125,7 +125,7 @@ public sealed class BrokerClient : IDisposable
             using var res = await _http.GetAsync(
                 Rel(BrokerRoutes.AgentRoomWait(roomId, timeoutSeconds)), scope.Token);
             if (res.StatusCode == HttpStatusCode.NotFound)
-                return new RoomStatus("closed", null); // 만료·정리 후
+                return new RoomStatus(RoomStates.Closed, null); // 만료·정리 후
             res.EnsureSuccessStatusCode();
             var status = await ReadRequiredAsync<RoomStatus>(res, scope.Token);
             // A body with no state is rejected rather than returned with a null state.

@@ -57,7 +57,7 @@ public sealed class DeviceLink
         if (_watcher is not null) return;   // one watcher per device link
         // Can is sent in every hello, so an offer made after connecting only takes effect on the
         // next reconnect.
-        Can.Add("watch");
+        Can.Add(DeviceCan.Watch);
         _watcher = new MachineWatcher(s => Send(new WatchSampleMsg { Sample = s }));
         OnWatchRun += on => _watcher.Set(on);
     }
@@ -66,8 +66,8 @@ public sealed class DeviceLink
     /// having it send a magic packet on its behalf.
     public void OfferWake()
     {
-        if (Can.Contains("wake")) return;
-        Can.Add("wake");
+        if (Can.Contains(DeviceCan.Wake)) return;
+        Can.Add(DeviceCan.Wake);
         OnWakeSend += m =>
         {
             var result = new WakeSentMsg { RequestId = m.RequestId };
@@ -203,7 +203,7 @@ public sealed class DeviceLink
             case VoiceStateMsg vs: OnVoiceState?.Invoke(vs); break;
             case SessionStateMsg ss: OnSessionState?.Invoke(ss); break;
             case UnattendedStateMsg us: OnUnattendedState?.Invoke(us); break;
-            case OutsiderStateMsg os2: OnOutsiderState?.Invoke(os2); break;
+            case OutsiderStateMsg os: OnOutsiderState?.Invoke(os); break;
             case OutsiderCodeMsg oc: OnOutsiderCode?.Invoke(oc); break;
             case SysActionMsg sa: OnSysAction?.Invoke(sa); break;
             case HealthCheckWantedMsg hc: OnHealthCheckWanted?.Invoke(hc); break;
@@ -238,9 +238,8 @@ public sealed class DeviceLink
     /// </summary>
     public async Task<bool> SayClosingAsync()
     {
-        WsConnection ws;
-        // _ws may be null here; the null check on the next line handles that case.
-        lock (_lock) ws = _ws!;
+        WsConnection? ws;
+        lock (_lock) ws = _ws;
         if (ws is null || !ws.IsOpen) return false;
         ws.Send(new ClientClosingMsg());
         // Awaited outside the lock, so sends from other threads are not blocked during the close.

@@ -41,7 +41,7 @@ public static class LaunchPipe
     /// </summary>
     internal static async Task<string?> ReadLineAsync(PipeStream pipe, CancellationToken ct)
     {
-        var bytes = new byte[129];
+        var bytes = new byte[LaunchRequestParser.MaxPipeMessageBytes + 1];
         int used = 0;
         while (used < bytes.Length)
         {
@@ -49,7 +49,7 @@ public static class LaunchPipe
             if (read == 0) return null;
             // Only the bytes just read are searched, since the earlier ones held no newline.
             var newline = Array.IndexOf(bytes, (byte)'\n', used, read);
-            if (newline >= 0) return newline < 128 ? Encoding.UTF8.GetString(bytes, 0, newline + 1) : null;
+            if (newline >= 0) return newline < LaunchRequestParser.MaxPipeMessageBytes ? Encoding.UTF8.GetString(bytes, 0, newline + 1) : null;
             used += read;
         }
         return null;
@@ -97,10 +97,9 @@ public sealed class LaunchPipeServer : IAsyncDisposable
             }
             catch (Exception) when (ct.IsCancellationRequested) { break; }
             catch (OperationCanceledException) { }
-            catch (Exception e)
+            catch (Exception)
             {
                 // 한 클라이언트의 비정상 종료가 전역 수신기를 닫지 않도록 연결 단위로 복구한다.
-                _ = e;
                 // The short delay keeps a pipe that fails repeatedly from spinning the loop.
                 try { await Task.Delay(25, ct).ConfigureAwait(false); }
                 catch (OperationCanceledException) { break; }

@@ -38,12 +38,12 @@ namespace BraviNia.Shared
 			// Trailing slashes are trimmed so the route never doubles a slash; the key is omitted
 			// entirely when empty.
 			string baseUrl = RelayServerUrl.TrimEnd('/');
-			string query = "?role=" + Uri.EscapeDataString(role);
+			string query = "?" + Constants.RoleQueryParam + "=" + Uri.EscapeDataString(role);
 			if (!string.IsNullOrEmpty(RelayAccessKey))
 			{
-				query += "&key=" + Uri.EscapeDataString(RelayAccessKey);
+				query += "&" + Constants.AccessKeyQueryParam + "=" + Uri.EscapeDataString(RelayAccessKey);
 			}
-			return baseUrl + "/relayhub" + query;
+			return baseUrl + Constants.HubRoute + query;
 		}
 	}
 }

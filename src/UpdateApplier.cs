@@ -4,7 +4,7 @@ namespace BraviNia.Shared;
 
 /// <summary>
 /// Stops the agent, puts a release's files in, starts it and — when the new agent does not say it is sound in
-/// time — puts the old files back (2026-10-16).
+/// time — puts the old files back.
 /// </summary>
 public sealed class UpdateApplier
 {
@@ -25,17 +25,17 @@ public sealed class UpdateApplier
     public Result Run(string installDir, string unpacked, string version)
     {
         // A marker left by an earlier start must not be read as this one's, so it goes before anything is stopped.
-        var hold = HealthyMarker(installDir, version);
+        var healthy = HealthyMarker(installDir, version);
         // Deleted before the agent is stopped, so only a marker from this start can end the wait.
-        try { File.Delete(hold); } catch { }
+        try { File.Delete(healthy); } catch { }
         var release = UpdateSwap.ReleaseFiles(unpacked);
         Log($"apply {version}: stopping the agent");
 
         // Nothing has been moved yet, so a failed stop needs no rollback.
         if (!StopAgent())
-            return Write(installDir, new Result(version, "failed", "the agent could not be stopped; nothing was changed"));
+            return Write(installDir, new Result(version, UpdateSteps.Failed, "the agent could not be stopped; nothing was changed"));
 
-        string complete;
+        string failure;
         try
         {
             UpdateSwap.Apply(installDir, unpacked, release, version);
@@ -46,38 +46,38 @@ public sealed class UpdateApplier
                 var at = DateTime.UtcNow + WaitHealthy;
                 while (DateTime.UtcNow < at)
                 {
-                    if (File.Exists(hold))
+                    if (File.Exists(healthy))
                     {
                         UpdateSwap.Commit(installDir);
                         Log($"apply {version}: the new agent is connected — done");
-                        return Write(installDir, new Result(version, "installed", $"{release.Count} files"));
+                        return Write(installDir, new Result(version, UpdateSteps.Installed, $"{release.Count} files"));
                     }
                     // Short waits, as in tests, poll every 100 ms; otherwise every 2 seconds.
                     Thread.Sleep(WaitHealthy <= TimeSpan.FromSeconds(30) ? 100 : 2000);
                 }
-                complete = WaitHealthy >= TimeSpan.FromMinutes(1)
+                failure = WaitHealthy >= TimeSpan.FromMinutes(1)
                     ? $"the new agent did not connect within {WaitHealthy.TotalMinutes:0.#} minutes"
                     : $"the new agent did not connect within {WaitHealthy.TotalSeconds:0.#} seconds";
             }
             else
             {
-                complete = "the new agent could not be started";
+                failure = "the new agent could not be started";
             }
         }
         catch (Exception e)
         {
             // Taking a release is all or nothing: the machine is worse off with half of one than with the old one.
-            complete = "the files could not be put in place: " + e.Message;
+            failure = "the files could not be put in place: " + e.Message;
         }
 
-        Log($"apply {version}: {complete} — putting the old files back");
+        Log($"apply {version}: {failure} — putting the old files back");
         // The new files may be in use, so the agent is stopped before they are taken out.
         StopAgent();
         var undone = UpdateSwap.RollBack(installDir);
         // The version is given up on, so the runner does not offer it again on this machine.
         UpdateRunner.RememberIn(Path.Combine(installDir, UpdateSwap.UpdateFolder), version);
         var restarted = StartAgent();
-        return Write(installDir, new Result(version, "rolled-back", complete
+        return Write(installDir, new Result(version, UpdateSteps.RolledBack, failure
                      + (undone.Count > 0 ? "; could not put back: " + string.Join(", ", undone) : "")
                      + (restarted ? "" : "; the old agent did not start again")));
     }

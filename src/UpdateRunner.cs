@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace BraviNia.Shared;
 
 /// <summary>
-/// Finds, fetches, checks and, once nobody is using the machine, applies a new client (2026-10-16).
+/// Finds, fetches, checks and, once nobody is using the machine, applies a new client.
 ///
 /// Whether to take an offer (<see cref="AppVersion"/>), whether a file is ours (<see cref="UpdateTrust"/>) and the
 /// placing of the files (<see cref="UpdateSwap"/>) are decided elsewhere. What is left here is the orchestration:
@@ -96,7 +96,7 @@ public sealed class UpdateRunner
             var dir = Path.Combine(Folder, r.Version);
             Directory.CreateDirectory(dir);
             var file = Path.Combine(dir, "BraviNia.Client.exe");
-            Say(r.Version, "downloading");
+            Say(r.Version, UpdateSteps.Downloading);
             string? why = null;
             // Gives up after RetryDelays.Length + 1 attempts: with the three default delays, four
             // downloads over at least 21 minutes.
@@ -104,7 +104,7 @@ public sealed class UpdateRunner
             {
                 why = await DownloadAsync(r, file);
                 if (why is null) break;
-                if (attempt >= RetryDelays.Length) { Say(r.Version, "failed", why); return; }
+                if (attempt >= RetryDelays.Length) { Say(r.Version, UpdateSteps.Failed, why); return; }
                 _log($"update {r.Version}: {why}; trying again in {RetryDelays[attempt].TotalMinutes:0} min");
                 await Task.Delay(RetryDelays[attempt]);
             }
@@ -117,7 +117,7 @@ public sealed class UpdateRunner
             // A folder left by an earlier attempt is cleared so no stale file is taken for part of
             // this release.
             if (Directory.Exists(unpacked)) Directory.Delete(unpacked, true);
-            if (!Unpack(file, unpacked)) { Say(r.Version, "failed", "the release could not be unpacked"); return; }
+            if (!Unpack(file, unpacked)) { Say(r.Version, UpdateSteps.Failed, "the release could not be unpacked"); return; }
             // The packed client is itself one of the release files, so it is copied in to be
             // checked and placed with the rest.
             File.Copy(file, Path.Combine(unpacked, "BraviNia.Client.exe"), true);
@@ -134,7 +134,7 @@ public sealed class UpdateRunner
                     : Signature(Path.Combine(unpacked, f));
                 if (!verdict.Ok) { Refuse(r.Version, verdict); return; }
             }
-            Say(r.Version, "ready", $"{release.Count} files checked");
+            Say(r.Version, UpdateSteps.Ready, $"{release.Count} files checked");
 
             // The program files go only when nobody is using the machine.
             var idleSince = DateTime.UtcNow;
@@ -148,10 +148,10 @@ public sealed class UpdateRunner
                 // seconds.
                 await Task.Delay(IdleFor <= TimeSpan.FromSeconds(5) ? TimeSpan.FromMilliseconds(200) : TimeSpan.FromSeconds(15));
             }
-            Say(r.Version, "installing");
-            if (!StartApply(unpacked, r.Version)) Say(r.Version, "failed", "the apply step could not be started");
+            Say(r.Version, UpdateSteps.Installing);
+            if (!StartApply(unpacked, r.Version)) Say(r.Version, UpdateSteps.Failed, "the apply step could not be started");
         }
-        catch (Exception e) { Say(r.Version, "failed", e.Message); }
+        catch (Exception e) { Say(r.Version, UpdateSteps.Failed, e.Message); }
     }
 
     /// <summary>Refused for good unless the refusal is only "not yet".</summary>
@@ -159,14 +159,14 @@ public sealed class UpdateRunner
     {
         // A "not yet" refusal is not remembered, so the same version is taken again on a later
         // offer.
-        if (v.TryLater) { Say(version, "failed", v.Why + " — will try again"); return; }
+        if (v.TryLater) { Say(version, UpdateSteps.Failed, v.Why + " — will try again"); return; }
         Refuse(version, v.Why);
     }
 
     private void Refuse(string version, string why)
     {
         Remember(version);
-        Say(version, "refused", why);
+        Say(version, UpdateSteps.Refused, why);
     }
 
     private async Task<string?> DownloadAsync(UpdateRelease r, string file)

@@ -137,10 +137,9 @@ public static partial class DiagnosticReport
         {
             // When a status code is present, for example 404, the result is the type name followed
             // by the HttpRequestError value and 404 in parentheses.
-            string? status = httpRequestException.StatusCode is HttpStatusCode statusCode
+            name = httpRequestException.StatusCode is HttpStatusCode statusCode
                 ? $"{name} ({httpRequestException.HttpRequestError}, {((int)statusCode).ToString(CultureInfo.InvariantCulture)})"
                 : $"{name} ({httpRequestException.HttpRequestError})";
-            name = status;
         }
 
         // Only the direct inner exception is checked; an HttpClient timeout arrives as

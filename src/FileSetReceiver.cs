@@ -215,7 +215,7 @@ public sealed class FileSetReceiver : IDisposable
             // No disk is not a reason to kill the connection — the transfer
             // simply skips this file and says what happened.
             Skipped.Add($"{e.Path} ({ex.GetType().Name}: {ex.Message})");
-            try { if (_open.TryGetValue(index, out var s0)) { s0.Dispose(); _open.Remove(index); } } catch { }
+            try { if (_open.TryGetValue(index, out var stream)) { stream.Dispose(); _open.Remove(index); } } catch { }
             // A failed file counts as done so the transfer can still finish, and enters _failed, so a
             // later chunk for it is dropped rather than counting it again.
             _failed.Add(index);

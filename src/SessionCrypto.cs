@@ -43,10 +43,10 @@ namespace BraviNia.Shared
             var secretAgreement = _ecdh.DeriveRawSecretAgreement(peerKey.PublicKey);
 
             // Protocol label used as HKDF info
-            var salt = "BraviNia-E2EE-v1"u8.ToArray();
+            var label = "BraviNia-E2EE-v1"u8.ToArray();
             // The label goes in as HKDF info, not salt, binding the key to this protocol version;
             // changing it breaks interop between peers.
-            _aesKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, secretAgreement, KeySize, salt: null, info: salt);
+            _aesKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, secretAgreement, KeySize, salt: null, info: label);
 
             CryptographicOperations.ZeroMemory(secretAgreement);
         }

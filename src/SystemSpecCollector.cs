@@ -123,8 +123,7 @@ public static class SystemSpecCollector
         if (string.IsNullOrWhiteSpace(release))
             release = ReadRegString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId");
 
-        int build;
-        int.TryParse(ReadRegString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber"), out build);
+        int.TryParse(ReadRegString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber"), out var build);
         // The product name is changed only when both the build and the text agree, so a name that
         // is already correct stays as it is.
         if (build >= 22000 && product.Contains("Windows 10"))

@@ -2,7 +2,7 @@ namespace BraviNia.Shared;
 
 /// <summary>
 /// The PowerShell a technician runs, through the Scripts tool, on a machine that is still one version behind,
-/// to bring it up to the newest release and so make that machine update itself from now on (2026-10-16).
+/// to bring it up to the newest release and so make that machine update itself from now on.
 ///
 /// It fetches the newest client, checks that it and every file it unpacks are signed by us, and starts the
 /// agent's apply step detached. Every file is checked before the first one is written, so a refusal leaves the

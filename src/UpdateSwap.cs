@@ -3,8 +3,7 @@ using System.Text.Json;
 namespace BraviNia.Shared;
 
 /// <summary>
-/// Puts a downloaded release in place and takes it out again, both of them recorded one file at a time
-/// (2026-10-16).
+/// Puts a downloaded release in place and takes it out again, both of them recorded one file at a time.
 ///
 /// Every file is moved aside before its replacement is copied in, and the record of it is written first, so a
 /// copy that stops half-way can always be put back.

@@ -58,7 +58,7 @@ public static class WakeOnLan
                         int prefix = addr.PrefixLength;
                         // /0 and /32 are skipped because they name no shared network.
                         if (prefix <= 0 || prefix >= 32) continue;
-                        card.Networks.Add(NetworkOf(addr.Address, addr.PrefixLength));
+                        card.Networks.Add(NetworkOf(addr.Address, prefix));
                     }
 
                 // Duplicate MACs keep the first card seen.

@@ -3,7 +3,7 @@ namespace BraviNia.Shared
 	public static class Constants
 	{
 		/// <summary>
-		/// Must match the route BuildHubUrl appends.
+		/// The route BuildHubUrl appends.
 		/// </summary>
 		public const string HubRoute = "/relayhub";
 
